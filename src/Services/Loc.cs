@@ -19,11 +19,6 @@ namespace AppRescate.Services;
 /// </summary>
 public sealed class Loc : INotifyPropertyChanged
 {
-    /// <summary>
-    /// Single shared instance; the XAML extension and the converters bind to it, so every binding
-    /// sees the same language switch.
-    /// </summary>
-    public static Loc I { get; } = new();
     public event PropertyChangedEventHandler? PropertyChanged;
     public event Action? LanguageChanged;
     /// <summary>Idiomas disponibles, en el orden del selector.</summary>
@@ -171,6 +166,12 @@ public sealed class Loc : INotifyPropertyChanged
 
     private static readonly string SettingsFile = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "AppRescate", "idioma.txt");
+
+    /// <summary>
+    /// Single shared instance; the XAML extension and the converters bind to it, so every binding
+    /// sees the same language switch.
+    /// </summary>
+    public static Loc I { get; } = new();
 
     private static string? ReadSaved()
     {
