@@ -27,8 +27,8 @@ public static class RestoreService
         // GetProperty throws when "app" is missing. Every other field defaults to "" or 0 instead.
         var app = root.GetProperty("app");
         // When the installer object is missing, the type reads "none". When it is present but has
-        // no type, the type reads "".
-        var installerType = root.TryGetProperty("installer", out var inst) ? Str(inst, "type") : "none";
+        // no kind, the type reads "".
+        var installerType = root.TryGetProperty("installer", out var inst) ? Str(inst, "kind") : "none";
         var winget = root.TryGetProperty("winget", out var w) && w.ValueKind == JsonValueKind.Object ? Str(w, "id") : null;
         return new BackupSummary(Str(app, "name"), Str(app, "version"), Str(app, "publisher"),
             Str(root, "createdAt"), Str(root, "createdOn"),
