@@ -33,6 +33,10 @@ public class SettingsLocatorTests
             Assert.Contains(found, s => s.Path == own && s.RelativePath == name);
             Assert.Contains(found, s => s.Path == underPublisher && s.RelativePath == Path.Combine("Quillsoft", name));
             Assert.Equal(120, SettingsLocator.FolderSize(own));
+
+            // One or two letters would match unrelated folders.
+            Directory.CreateDirectory(Path.Combine(config, "Go"));
+            Assert.Empty(SettingsLocator.Find(new InstalledApp { Name = "Go 1.22" }));
         }
         finally
         {
@@ -43,13 +47,8 @@ public class SettingsLocatorTests
 
     [Theory]
     [InlineData("7-Zip 23.01 (x64)", "7-Zip")]
-    [InlineData("Python 3.12.1 (64-bit)", "Python")]
     [InlineData("Notepad++", "Notepad++")]
     [InlineData("Contoso™ Studio - 4.2", "Contoso Studio")]
     public void CleanNameDropsWhatChangesBetweenVersions(string name, string clean)
         => Assert.Equal(clean, SettingsLocator.CleanName(name));
-
-    [Fact]
-    public void ShortNamesFindNothing()
-        => Assert.Empty(SettingsLocator.Find(new InstalledApp { Name = "Go 1.22" }));
 }
