@@ -409,6 +409,9 @@ public partial class MainWindow : Window
 
         ProgressPanel.Visibility = Visibility.Visible;
         BackupOneText.Text = Loc.T("BtnCancel");
+        // The button may have been disabled for an app with nothing to back up; as Cancel it must
+        // be clickable.
+        BackupOneButton.IsEnabled = true;
         UpdateSelectedButton();
 
         try

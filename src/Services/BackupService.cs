@@ -52,7 +52,7 @@ public static class BackupService
 
             progress.Report(Loc.T("ProgInstaller"));
             // Installer copying is blocking file I/O, so it runs off the caller's thread.
-            var installer = await Task.Run(() => CopyInstaller(app, staging, ct), ct);
+            var installer = await Task.Run(() => CopyInstaller(app, staging, skipped, ct), ct);
             manifest["installer"] = installer;
             if (!string.IsNullOrEmpty(app.WingetId))
                 manifest["winget"] = new { id = app.WingetId, version = app.WingetVersion ?? app.Version };
@@ -124,7 +124,7 @@ public static class BackupService
 
     /// <summary>Puts the installer needed for a repair install into the package: the MSI with its
     /// transforms, or the installer engine if the program shipped as a bundle.</summary>
-    private static object CopyInstaller(InstalledApp app, string staging, CancellationToken ct)
+    private static object CopyInstaller(InstalledApp app, string staging, List<string> skipped, CancellationToken ct)
     {
         // The installer folder is created only when there is something to put in it.
         var dir = Path.Combine(staging, "installer");
@@ -139,8 +139,8 @@ public static class BackupService
             if (msi.SourceFolder is { } src)
             {
                 // The whole source folder is copied without the cache filter, since the MSI may
-                // need every file beside it.
-                CopyTree(src, Path.Combine(dir, "source"), new List<string>(), ct, false);
+                // need every file beside it; a file that cannot be read is listed as skipped.
+                CopyTree(src, Path.Combine(dir, "source"), skipped, ct, false);
                 var pkgName = NativeMethods.GetProductInfo(app.ProductCode, "PackageName") ?? "";
                 installer = "installer/source/" + pkgName;
             }
@@ -216,11 +216,12 @@ public static class BackupService
                 try
                 {
                     ///Read with full sharing: apps keep their log and data stores open while running.
-                    using var inStream  = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
-                    using var outStream = new FileStream(to, FileMode.Create, FileAccess.Write);
-                    inStream.CopyTo(outStream);
+                    using (var inStream  = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
+                    using (var outStream = new FileStream(to, FileMode.Create, FileAccess.Write))
+                        inStream.CopyTo(outStream);
                     // The original modification time is kept so restored files look unchanged to
-                    // the program.
+                    // the program; it is set once the copy is closed, since closing writes its last
+                    // bytes and would stamp the file with the current time.
                     File.SetLastWriteTime(to, File.GetLastWriteTime(file));
                 }
                 catch

@@ -26,9 +26,9 @@ public static class RestoreService
         int Count(string p) => root.TryGetProperty(p, out var v) && v.ValueKind == JsonValueKind.Array ? v.GetArrayLength() : 0;
         // GetProperty throws when "app" is missing. Every other field defaults to "" or 0 instead.
         var app = root.GetProperty("app");
-        // When the installer object is missing, the type reads "none". When it is present but has
-        // no kind, the type reads "".
-        var installerType = root.TryGetProperty("installer", out var inst) ? Str(inst, "kind") : "none";
+        // When the installer object is missing or is not an object (null), the type reads "none".
+        // When it is present but has no kind, the type reads "".
+        var installerType = root.TryGetProperty("installer", out var inst) && inst.ValueKind == JsonValueKind.Object ? Str(inst, "kind") : "none";
         var winget = root.TryGetProperty("winget", out var w) && w.ValueKind == JsonValueKind.Object ? Str(w, "id") : null;
         return new BackupSummary(Str(app, "name"), Str(app, "version"), Str(app, "publisher"),
             Str(root, "createdAt"), Str(root, "createdOn"),

@@ -26,6 +26,8 @@ public class BackupTests
     {
         var settings = Directory.CreateTempSubdirectory().FullName;
         File.WriteAllText(Path.Combine(settings, "prefs.json"), "{}");
+        var saved = new DateTime(2020, 1, 2, 3, 4, 6);
+        File.SetLastWriteTime(Path.Combine(settings, "prefs.json"), saved);
         Directory.CreateDirectory(Path.Combine(settings, "GPUCache"));
         File.WriteAllText(Path.Combine(settings, "GPUCache", "data_0"), "cache");
         var bundle = Path.GetTempFileName();
@@ -41,6 +43,8 @@ public class BackupTests
                          Loc.T("FileRestoreCmd"), "restore-strings.json", "lang.txt", Loc.T("FileReadme") })
                 Assert.Contains(expected, names);
             Assert.DoesNotContain("data_0", names);
+            // The copy keeps the file's own time, so the program finds its settings unchanged.
+            Assert.Equal(saved, zip.Entries.Single(e => e.FullName.EndsWith("prefs.json")).LastWriteTime.DateTime);
             var m = Manifest(zip);
             Assert.Equal("Contoso Notes", m.GetProperty("app").GetProperty("name").GetString());
             Assert.Equal("bundle", m.GetProperty("installer").GetProperty("kind").GetString());
@@ -74,6 +78,16 @@ public class BackupTests
         var file = Path.Combine(Directory.CreateTempSubdirectory().FullName, "other.zip");
         using (var zip = ZipFile.Open(file, ZipArchiveMode.Create)) zip.CreateEntry("readme.txt");
         Assert.Throws<InvalidDataException>(() => RestoreService.ReadSummary(file));
+    }
+
+    [Fact]
+    public void ABackupWithoutAnInstallerObjectReadsAsNone()
+    {
+        var file = Path.Combine(Directory.CreateTempSubdirectory().FullName, "portable.zip");
+        using (var zip = ZipFile.Open(file, ZipArchiveMode.Create))
+        using (var w = new StreamWriter(zip.CreateEntry("manifest.json").Open()))
+            w.Write("""{ "app": { "name": "Contoso Portable" }, "installer": null }""");
+        Assert.Equal("none", RestoreService.ReadSummary(file).InstallerType);
     }
 
     [Fact]
