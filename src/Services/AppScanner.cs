@@ -5,7 +5,7 @@ using AppRescate.Models;
 using Microsoft.Win32;
 namespace AppRescate.Services;
 
-/// Reads &quot;Add or Remove Programs&quot; straight from the Windows registry: the
+/// Reads "Add or Remove Programs" straight from the Windows registry: the
 /// three uninstall hives (64-bit apps, 32-bit apps and per-user installs).
 public static class AppScanner
 {
@@ -76,11 +76,11 @@ public static class AppScanner
                 };
                 // Per-user (HKCU) and machine-wide (HKLM) installs with the same name+version are
                 // one app; the machine entry wins because it owns the files and the services.
-                var existingKey = name + "|" + version;
+                var key = name + "|" + version;
                 // TryAdd keeps the first entry; a later machine-wide entry replaces it, a later
                 // per-user one is dropped.
-                if (!found.TryAdd(existingKey, app) && app.IsPerUser == false)
-                    found[existingKey] = app;
+                if (!found.TryAdd(key, app) && !app.IsPerUser)
+                    found[key] = app;
             }
             catch
             {
@@ -107,12 +107,12 @@ public static class AppScanner
         // Values are tried in the order given, so the about link beats the update link and the
         // help link.
         foreach (var o in values)
-            if (o is string s && System.Uri.TryCreate(s.Trim(), UriKind.Absolute, out var uri) && uri.Scheme is "http" or "https")
+            if (o is string s && Uri.TryCreate(s.Trim(), UriKind.Absolute, out var uri) && uri.Scheme is "http" or "https")
                 return uri.ToString();
         // An empty string, not null, means no usable link.
         return "";
     }
 
-    ///Checks the product-code shape: a braced GUID.
+    /// Checks the product-code shape: a braced GUID.
     private static bool IsGuid(string s) => s.Length == 38 && s[0] == '{' && Guid.TryParse(s, out _);
 }

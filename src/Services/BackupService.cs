@@ -4,11 +4,11 @@ using System.IO.Compression;
 using System.Linq;
 using System.Text;
 using System.Text.Json;
-using global::System.Collections.Generic;
-using global::System.Diagnostics;
-using global::System.Text.RegularExpressions;
-using global::System.Threading;
-using global::System.Threading.Tasks;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Text.RegularExpressions;
+using System.Threading;
+using System.Threading.Tasks;
 using AppRescate.Models;
 using AppRescate.Native;
 namespace AppRescate.Services;
@@ -39,7 +39,7 @@ public static class BackupService
                 ["createdAt"]     = DateTime.Now.ToString("yyyy-MM-dd HH:mm"),
                 ["createdOn"]     = Environment.MachineName,
                 ["tool"]          = "AppRescate " + (System.Reflection.Assembly.GetExecutingAssembly().GetName().Version?.ToString(3) ?? "1.0"),
-                ///Language of the program at backup time, so the restore script speaks the same language
+                // Language of the program at backup time, so the restore script speaks the same language
                 ["lang"]          = Loc.I.Current.Code,
                 ["launcher"]      = Loc.T("FileRestoreCmd"),
                 ["app"]           = new
@@ -159,7 +159,7 @@ public static class BackupService
                 // A transform starting with ':' after its '@'/'|' prefixes lives inside the MSI,
                 // so only its name is recorded.
                 if (t.TrimStart('@','|').StartsWith(':')) { transforms.Add(t.TrimStart('@','|')); continue; } //embedded inside the msi
-                var resolved = MsiInspector.ResolveTransform(app.ProductCode!, t);
+                var resolved = MsiInspector.ResolveTransform(app.ProductCode, t);
                 // A transform that cannot be found on disk is left out instead of failing the
                 // backup.
                 if (resolved is null) continue;
@@ -215,7 +215,7 @@ public static class BackupService
                 var to = Path.Combine(dst, Path.GetFileName(file));
                 try
                 {
-                    ///Read with full sharing: apps keep their log and data stores open while running.
+                    // Read with full sharing: apps keep their log and data stores open while running.
                     using (var inStream  = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
                     using (var outStream = new FileStream(to, FileMode.Create, FileAccess.Write))
                         inStream.CopyTo(outStream);
@@ -281,7 +281,7 @@ public static class BackupService
         "AppRescate · Northwind Support · https://support.northwind.example",
         "");
 
-    ///Replaces characters the OS forbids in file names and collapses repeated whitespace.
+    /// Replaces characters the OS forbids in file names and collapses repeated whitespace.
     public static string SafeName(string s)
     {
         // Each forbidden character becomes a space; runs of whitespace then shrink to one, e.g.

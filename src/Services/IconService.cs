@@ -27,15 +27,15 @@ public static class IconService
         return lnk is null ? null : FromShell(lnk);
     }
 
-    ///Shortcuts are enumerated once: the scan resolves icons for every installed app in parallel and must not walk the disk a hundred times.
+    /// Shortcuts are enumerated once: the scan resolves icons for every installed app in parallel and must not walk the disk a hundred times.
     private static readonly Lazy<List<string>> StartMenuShortcuts = new(() =>
     {
         // Machine-wide and per-user Start menus both hold shortcuts.
-        var dirs = new[]{ System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonStartMenu),
-                          System.Environment.GetFolderPath(System.Environment.SpecialFolder.StartMenu) };
+        var dirs = new[]{ Environment.GetFolderPath(Environment.SpecialFolder.CommonStartMenu),
+                          Environment.GetFolderPath(Environment.SpecialFolder.StartMenu) };
         var all = new List<string>();
         foreach (var d in dirs)
-            try { all.AddRange(System.IO.Directory.EnumerateFiles(d, "*.lnk", SearchOption.AllDirectories)); } catch { }
+            try { all.AddRange(Directory.EnumerateFiles(d, "*.lnk", SearchOption.AllDirectories)); } catch { }
         return all;
     });
 
@@ -45,7 +45,7 @@ public static class IconService
         // Three passes: exact display name, then cleaned name, then a cleaned-name prefix that
         // skips uninstall shortcuts.
         var clean = SettingsLocator.CleanName(appName);
-        if (clean.Length < 3) return null; ///Generic one or two letter names match unrelated shortcuts.
+        if (clean.Length < 3) return null; // Generic one or two letter names match unrelated shortcuts.
         var files = StartMenuShortcuts.Value;
         // The prefix pass can match a sibling product, so it comes last.
         return files.FirstOrDefault(s => BaseName(s).Equals(appName, StringComparison.OrdinalIgnoreCase))
@@ -55,9 +55,9 @@ public static class IconService
                     && !BaseName(s).Contains("desinstal", StringComparison.OrdinalIgnoreCase));
     }
 
-    internal static string BaseName(string p) => System.IO.Path.GetFileNameWithoutExtension(p);
+    internal static string BaseName(string p) => Path.GetFileNameWithoutExtension(p);
 
-    ///Returns the shell’s icon for a path (a Start-menu shortcut); null when unresolvable.
+    /// Returns the shell’s icon for a path (a Start-menu shortcut); null when unresolvable.
     private static ImageSource? FromShell(string path)
     {
         var info = new NativeMethods.SHFILEINFO();
@@ -85,7 +85,7 @@ public static class IconService
             var m = Regex.Match(app.DisplayIconPath.Trim(), @"^""?(?<f>[^"",]+)""?(?:,(?<i>-?\d+))?$");
             if (m.Success)
             {
-                var file = System.Environment.ExpandEnvironmentVariables(m.Groups["f"].Value.Trim());
+                var file = Environment.ExpandEnvironmentVariables(m.Groups["f"].Value.Trim());
                 // No index means slot 0.
                 int.TryParse(m.Groups["i"].Value, out var index);
                 if (File.Exists(file)) yield return (file, index);
@@ -95,7 +95,7 @@ public static class IconService
         // Otherwise the program’s own main executable inside its install folder.
         if (!string.IsNullOrWhiteSpace(app.InstallLocation) && Directory.Exists(app.InstallLocation))
         {
-            string exe = null;
+            string? exe = null;
             try
             {
                 // The first exe whose name does not start with "unins" is taken, to skip
@@ -117,7 +117,7 @@ public static class IconService
             // Zero extracted icons or a null handle means no icon at this slot.
             if (NativeMethods.ExtractIconExW(file, index, large, null, 1) == 0 || large[0] == IntPtr.Zero) return null;
             var src = Imaging.CreateBitmapSourceFromHIcon(large[0], System.Windows.Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
-            src.Freeze();  ///Frozen so it can cross threads and outlive the handle.
+            src.Freeze();  // Frozen so it can cross threads and outlive the handle.
             return src;
         }
         catch { return null; }
