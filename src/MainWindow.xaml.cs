@@ -71,9 +71,9 @@ public partial class MainWindow : Window
 
         UpdateCounts();
         UpdateSelectedButton();
-        if (DetailPanel.DataContext is InstalledApp app2)
+        if (DetailPanel.DataContext is InstalledApp current)
         {
-            ShowSettingsState(app2);
+            ShowSettingsState(current);
         }
     }
 
@@ -358,7 +358,7 @@ public partial class MainWindow : Window
     {
         if (DetailPanel.DataContext is InstalledApp app && !string.IsNullOrEmpty(app.Website))
         {
-            OpenUrl(app.Website!);
+            OpenUrl(app.Website);
         }
     }
 
@@ -520,7 +520,7 @@ public partial class MainWindow : Window
         string how = summary.InstallerType is "msi" or "bundle"
             ? Loc.T("RestoreHowOriginal")
             : !string.IsNullOrEmpty(summary.WingetId)
-                ? Loc.T("RestoreHowWinget", summary.WingetId!)
+                ? Loc.T("RestoreHowWinget", summary.WingetId)
                 : Loc.T("RestoreHowManual");
         string message =
             $"{summary.AppName} {summary.Version}\n{summary.Publisher}\n{Loc.T("RestoreBackupOf", summary.CreatedAt, summary.CreatedOn)}\n\n" +
